@@ -1084,14 +1084,7 @@ namespace AliV2CR
             if (!string.IsNullOrEmpty(qr_code))
             {
                 GLog.WLog("qr_code 不为空;");
-                // Fixed settings: byte mode, a scale of 4, QR version 8 and error correction level
-                // M.
-                QRCodeEncoder encoder = new QRCodeEncoder();
-                encoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.BYTE;
-                encoder.QRCodeScale = 4;
-                encoder.QRCodeVersion = 8;
-                encoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.M;
-                System.Drawing.Image image = encoder.Encode(qr_code);//要生成二维码的文字、数字、地址等
+                System.Drawing.Image image = EncodeQrCode(qr_code);
                 try
                 {
                     // A failure to create the folder is swallowed here. The FileStream below then
@@ -1112,6 +1105,21 @@ namespace AliV2CR
                 
                 image.Dispose();
             }
+        }
+
+        /// <summary>
+        /// The QR image of qr_code, as saved by GenQrCodeFromUrl and shown by the precreate dialog.
+        /// </summary>
+        public static System.Drawing.Image EncodeQrCode(string qr_code)
+        {
+            // Fixed settings: byte mode, a scale of 4, QR version 8 and error correction level
+            // M.
+            QRCodeEncoder encoder = new QRCodeEncoder();
+            encoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.BYTE;
+            encoder.QRCodeScale = 4;
+            encoder.QRCodeVersion = 8;
+            encoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.M;
+            return encoder.Encode(qr_code);//要生成二维码的文字、数字、地址等
         }
 
         public void ScanBarCodePay()
