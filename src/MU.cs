@@ -15,7 +15,7 @@ namespace AliV2CR
         {
             using (Form top = new Form() { TopMost = true })
             {
-                MessageBox.Show(top, text, "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(top, text, "AliV2CR", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
 
@@ -23,7 +23,7 @@ namespace AliV2CR
         {
             using (Form top = new Form() { TopMost = true })
             {
-                return MessageBox.Show(top, text, "提示", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                return MessageBox.Show(top, text, "AliV2CR", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             }
         }
 
