@@ -65,6 +65,7 @@ namespace AliV2CR
             lblInfo.Text = tradeType == MyTradeType.refund ? "正在退款，请稍候…" : "正在处理交易，请稍候…";
             picQrCode = new PictureBox();
             picQrCode.Bounds = new Rectangle(46, 55, 228, 228);
+            picQrCode.SizeMode = PictureBoxSizeMode.CenterImage;
             picQrCode.Visible = showQr;
             btnCancel = new Button();
             btnCancel.Text = "取消";
@@ -75,9 +76,10 @@ namespace AliV2CR
             this.Controls.Add(btnCancel);
 
             this.CancelButton = btnCancel;
-            this.ClientSize = new Size(320, showQr ? 328 : 98);
-            this.ControlBox = false;
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.ClientSize = new Size(320, showQr ? 328 : 98);
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = GParam.PayWayName;
