@@ -13,7 +13,16 @@ namespace AliV2CR
         static void Main(string[] args)
         {
             GParam.argsStr = string.Join(" ", args);
-            Application.Run(new FrmMain());
+            FrmMain frmMain = new FrmMain();
+            try
+            {
+                Application.Run(frmMain);
+            }
+            catch (ObjectDisposedException) when (frmMain.IsDisposed)
+            {
+                // A preset job or a failed check ends the run inside FrmMain_Load; Mono's
+                // Application.Run still goes on to show the form that Application.Exit disposed.
+            }
         }
     }
 }

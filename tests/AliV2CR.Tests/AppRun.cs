@@ -116,6 +116,7 @@ namespace AliV2CR.Tests
         public Dictionary<string, string> Result()
         {
             Assert.True(proc.WaitForExit(60000), "the program did not exit");
+            Assert.Equal(0, proc.ExitCode);
             Dictionary<string, string> r = new Dictionary<string, string>();
             if (File.Exists(PathOf(GParam.ResultIniName)))
             {
