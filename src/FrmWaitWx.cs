@@ -187,7 +187,6 @@ namespace AliV2CR
         {
             GParam.qrcode = qr;
             picQrCode.Image = FrmMain.EncodeQrCode(qr);
-            lblInfo.Text = "请用户扫码付款";
             if (GParam.gen_qrcode_img == "1")
             {
                 FrmMain.GenQrCodeFromUrl(qr, FrmMain.payinfo.order_no);
