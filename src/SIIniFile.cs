@@ -60,6 +60,10 @@ namespace AliV2CR
                 if (t.StartsWith("[") && t.EndsWith("]"))
                 {
                     inSection = string.Equals(t.Substring(1, t.Length - 2).Trim(), section, StringComparison.OrdinalIgnoreCase);
+                    if (inSection)
+                    {
+                        end = i + 1;
+                    }
                     continue;
                 }
                 if (!inSection)
