@@ -261,11 +261,11 @@ namespace AliV2CR
                 MU.ShowOK_top("FrmMain:" + ex.Message);
             }
             // Centers the form on the working area by hand. For example, a working width of 1366
-            // and a Width of 364 give (1366 - 364) / 2 = 501, which is formatted with N0 and
+            // and a Width of 364 give (1366 - 364) / 2 = 501, which is formatted with F0 and
             // parsed back as the left edge.
             this.StartPosition = FormStartPosition.Manual;
-            this.Left = int.Parse(((decimal)(System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Width - this.Width) / 2).ToString("N0"));
-            this.Top = int.Parse(((decimal)(System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height - this.Height) / 2).ToString("N0"));
+            this.Left = int.Parse(((decimal)(System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Width - this.Width) / 2).ToString("F0"));
+            this.Top = int.Parse(((decimal)(System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height - this.Height) / 2).ToString("F0"));
         }
         #region 窗体事件
 
@@ -1099,9 +1099,10 @@ namespace AliV2CR
                 }
                 string fFullName = Path.Combine(filepath, filename);
                 GLog.WLog("fFullName;" + fFullName);
-                FileStream fs = new FileStream(fFullName, FileMode.OpenOrCreate, FileAccess.Write);
-                image.Save(fs, ImageFormat.Jpeg); // System.Drawing.Imaging
-                fs.Close();
+                using (FileStream fs = new FileStream(fFullName, FileMode.Create, FileAccess.Write))
+                {
+                    image.Save(fs, ImageFormat.Jpeg); // System.Drawing.Imaging
+                }
                 
                 image.Dispose();
             }
@@ -1188,7 +1189,7 @@ namespace AliV2CR
             string strMm = string.Empty;
             for (int i = 1; i <= GParam.RandomNoLen; i++)
             {
-                strMm += r.Next(0, 9);
+                strMm += r.Next(0, 10);
             }
             string outTradeNo = stLock + payinfo.branch_no + strFlow + strMm ;
             return outTradeNo;

@@ -2,7 +2,9 @@
  * One test a job (J1 to J11 of the design), each run from the program's start against the
  * stand-in payment server, then the rules and error paths those jobs rest on.
  */
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -144,6 +146,26 @@ namespace AliV2CR.Tests
                 Dictionary<string, string> r = app.Start().Keys(AppRun.MainTitle, "key Escape").Result();
                 Assert.Equal("0", r["tradeflag"]);
                 Assert.False(r.ContainsKey("trade_no"));
+            }
+        }
+
+        [Fact]
+        public void J4_Escape_Cancels_OnAWideScreen()
+        {
+            Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 3840x2160x24") { UseShellExecute = false, RedirectStandardOutput = true });
+            string display = Environment.GetEnvironmentVariable("DISPLAY");
+            try
+            {
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+                using (AppRun app = new AppRun(0))
+                {
+                    Assert.Equal("0", app.Start().Keys(AppRun.MainTitle, "key Escape").Result()["tradeflag"]);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+                xvfb.Kill();
             }
         }
 
