@@ -1,6 +1,6 @@
 /*
- * One test a job (J1 to J11 of the design), each run from the program's start against the
- * stand-in payment server, then the rules and error paths those jobs rest on.
+ * One test a job, each run from the program's start against the stand-in payment server, then
+ * the rules and error paths those jobs rest on.
  */
 using System;
 using System.Collections.Generic;
@@ -30,7 +30,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J1_Sale_ByScannedCode()
+        public void Sale_ByScannedCode()
         {
             using (AppRun app = new AppRun(0))
             {
@@ -44,7 +44,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J1_Sale_WaitingForBuyer_EndsPaid()
+        public void Sale_WaitingForBuyer_EndsPaid()
         {
             using (AppRun app = new AppRun(0))
             {
@@ -57,7 +57,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J1_EmptyAndRefusedCodes_KeepTheFormForAnotherScan()
+        public void EmptyAndRefusedCodes_KeepTheFormForAnotherScan()
         {
             using (AppRun app = new AppRun(0))
             {
@@ -88,7 +88,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J2_PendingSale_AnsweredYes_EndsWithTheStoredOrder()
+        public void PendingSale_AnsweredYes_EndsWithTheStoredOrder()
         {
             string order = CreateOnly("150")["order_no"];
             using (AppRun app = new AppRun(0))
@@ -105,7 +105,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J2_PendingSale_NotMatching_IsDeleted()
+        public void PendingSale_NotMatching_IsDeleted()
         {
             using (AppRun app = new AppRun(0))
             {
@@ -120,7 +120,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J3_Refund_OfAPaidTrade_AndAboveWhatIsLeft()
+        public void Refund_OfAPaidTrade_AndAboveWhatIsLeft()
         {
             string order = CreateOnly("12.50")["order_no"];
             using (AppRun app = new AppRun(0, "sell_way=B", "order_no=" + order))
@@ -139,7 +139,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J4_Escape_Cancels()
+        public void Escape_Cancels()
         {
             using (AppRun app = new AppRun(0))
             {
@@ -150,7 +150,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J4_Escape_Cancels_OnAWideScreen()
+        public void Escape_Cancels_OnAWideScreen()
         {
             Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 3840x2160x24") { UseShellExecute = false, RedirectStandardOutput = true });
             string display = Environment.GetEnvironmentVariable("DISPLAY");
@@ -170,7 +170,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J5_Keypad_KeysACodeAndEnter()
+        public void Keypad_KeysACodeAndEnter()
         {
             using (AppRun app = new AppRun(0))
             {
@@ -191,7 +191,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J6_Precreate_ShowsTheQrAndEndsPaid()
+        public void Precreate_ShowsTheQrAndEndsPaid()
         {
             using (AppRun app = new AppRun(2))
             {
@@ -203,7 +203,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J7_Query_PaidAndUnknownOrders()
+        public void Query_PaidAndUnknownOrders()
         {
             Dictionary<string, string> paid = CreateOnly("12.50");
             using (AppRun app = new AppRun(3, "order_no=" + paid["order_no"]))
@@ -221,7 +221,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J8_QrImage()
+        public void QrImage_IsSavedUnderTheOrderNo()
         {
             using (AppRun app = new AppRun(4, "order_no=Q1", "qrcode=https://example.com/pay?id=1"))
             {
@@ -234,7 +234,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J9_Cancel_PaidWaitingAndUnknownOrders()
+        public void Cancel_PaidWaitingAndUnknownOrders()
         {
             foreach (string amount in new[] { "12.50", "150" })
             {
@@ -254,7 +254,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J10_CreateOnly()
+        public void CreateOnly()
         {
             Dictionary<string, string> r = CreateOnly("12.50");
             Assert.Equal("Y", r["is_success"]);
@@ -263,7 +263,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J10_CreateOnly_RefusedAndUnreachable()
+        public void CreateOnly_RefusedAndUnreachable()
         {
             using (AppRun app = new AppRun(6, "seed=1"))
             {
@@ -282,7 +282,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J11_InputText_WinsOverTheArguments()
+        public void InputText_WinsOverTheArguments()
         {
             using (AppRun app = new AppRun(6, "seed=" + Code))
             {
@@ -295,7 +295,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J11_IpFile_ReplacesTheServerIp()
+        public void IpFile_ReplacesTheServerIp()
         {
             using (AppRun app = new AppRun(6, "seed=" + Code))
             {
@@ -305,7 +305,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void J11_MissingFieldOrUndecryptableText_StopsWithoutResult()
+        public void MissingFieldOrUndecryptableText_StopsWithoutResult()
         {
             using (AppRun app = new AppRun(0, "softdog_id="))
             {
