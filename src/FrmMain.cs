@@ -778,8 +778,7 @@ namespace AliV2CR
             GLog.WLog("进入CreateTrans");
             string stJson = JsonConvert.SerializeObject(copyPay);
             string sServiceIP = payinfo.server_ip;
-            string sUrl = "";
-            sUrl = "http://" + sServiceIP + ":" + GParam.serverPort + "/jdpay/pay";
+            string sUrl = "http://" + sServiceIP + ":" + GParam.serverPort + "/jdpay/pay";
             GLog.WLog("创建交易，通讯开始");
             strRst = MU.HttpReq(sUrl, stJson);
             GLog.WLog("创建交易，通讯结束:" + strRst);
@@ -1210,8 +1209,7 @@ namespace AliV2CR
                 JdResponseData jret = jdp.data;
                 if (!string.IsNullOrEmpty(jdp.is_success) && (jdp.is_success.Trim().ToUpper() == "Y"))
                 {
-                    int trade_state = -1;
-                    trade_state = jret.status;
+                    int trade_state = jret.status;
                     GParam.trade_status = trade_state.ToString();
                     GLog.WLog("PayExpProc,trade_state:" + trade_state);
                     // Status 2 is the only value treated as success: trade_no, order_no and
@@ -1301,10 +1299,9 @@ namespace AliV2CR
 
             string stJson = JsonConvert.SerializeObject(copyPay);
             string sServiceIP = payinfo.server_ip;
-            string stRet = string.Empty;
 
             GLog.WLog("撤销交易开始");
-            stRet = wc.UploadString("http://" + sServiceIP + ":" + GParam.serverPort + "/jdpay/AlipayV2cancel", "POST", stJson);
+            string stRet = wc.UploadString("http://" + sServiceIP + ":" + GParam.serverPort + "/jdpay/AlipayV2cancel", "POST", stJson);
             GLog.WLog("撤销交易结束：" + stRet);
 
             AlipayV2CancelResult r = JsonConvert.DeserializeObject<AlipayV2CancelResult>(stRet);

@@ -101,8 +101,7 @@ namespace AliV2CR
         /// </summary>
         public JdPayInfo ShallowCopy()
         {
-            JdPayInfo pay2 = (JdPayInfo)this.MemberwiseClone();
-            return pay2;
+            return (JdPayInfo)this.MemberwiseClone();
         }
 
     }
