@@ -254,7 +254,7 @@ namespace AliV2CR.Tests
         }
 
         [Fact]
-        public void CreateOnly()
+        public void CreateOnly_CreatesAPaidTrade()
         {
             Dictionary<string, string> r = CreateOnly("12.50");
             Assert.Equal("Y", r["is_success"]);
