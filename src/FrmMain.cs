@@ -331,8 +331,8 @@ namespace AliV2CR
                     int decValueLen = 2048;
                     StringBuilder decValue = new StringBuilder(decValueLen);
                     RsaHelper.LibDataDecrypt(GParam.InputTXTcontent, decValue, decValueLen);
-                    string log_decValue = decValue.ToString();
-                    if (string.IsNullOrEmpty(log_decValue))
+                    string strDecValue = decValue.ToString();
+                    if (string.IsNullOrEmpty(strDecValue))
                     {
                         MU.ShowOK_top("解密失败");
                         Application.Exit();
@@ -340,7 +340,7 @@ namespace AliV2CR
                     }
                     // Fills merchant_no, amount, trade_no and server_ip; the INI keys below add
                     // the rest.
-                    this.splitInput2016(log_decValue);
+                    this.splitInput2016(strDecValue);
                 }
                 else if (!string.IsNullOrEmpty(GParam.argsStr))
                 {
@@ -1243,11 +1243,11 @@ namespace AliV2CR
             // build cancel_err_msg, and a null reply sets nothing. In each non-success case,
             // Load's following EnvExit writes tradeflag 0 along with any message.
             JdPayInfo copyPay = MakeModel();
-            AlipayV2CancelResult alipayquery = CancelCore(copyPay);
+            AlipayV2CancelResult cancelResult = CancelCore(copyPay);
 
-            if (alipayquery != null && alipayquery.alipay_trade_cancel_response != null)
+            if (cancelResult != null && cancelResult.alipay_trade_cancel_response != null)
             {
-                alipay_trade_cancel_response res_ = alipayquery.alipay_trade_cancel_response;
+                alipay_trade_cancel_response res_ = cancelResult.alipay_trade_cancel_response;
 
                 if (!string.IsNullOrEmpty(res_.retry_flag) && (res_.retry_flag.Trim().ToUpper() == "Y"))
                 {
