@@ -1185,12 +1185,12 @@ namespace AliV2CR
                 stLock = "00000000";  //万一收银系统锁有误，订单号不重复的问题还是能解决，因为门店%渠道%产品流水和随机数不会一样
             }
             string strFlow = payinfo.flow_no;
-            string strMm = string.Empty;
+            string strRandom = string.Empty;
             for (int i = 1; i <= GParam.RandomNoLen; i++)
             {
-                strMm += r.Next(0, 10);
+                strRandom += r.Next(0, 10);
             }
-            string outTradeNo = stLock + payinfo.branch_no + strFlow + strMm ;
+            string outTradeNo = stLock + payinfo.branch_no + strFlow + strRandom ;
             return outTradeNo;
         }
         /// <summary>
