@@ -175,7 +175,7 @@ namespace AliV2CR.Tests
             using (AppRun app = new AppRun(0))
             {
                 app.Start().Keys(AppRun.MainTitle);
-                foreach (char d in "28512345678901239")
+                foreach (char d in Code + "9")
                 {
                     AppRun.Xdo("mousemove --window " + AppRun.Xdo("search --name ^" + d + "$") + " 5 5 click 1");
                 }
@@ -186,7 +186,7 @@ namespace AliV2CR.Tests
                 AppRun.Xdo("mousemove --window " + zero + " " + (2 * width + 20) + " 5 click 1");
                 Dictionary<string, string> r = app.Result();
                 Assert.Equal("1", r["tradeflag"]);
-                Assert.Equal("2851234567890123", r["auth_code"]);
+                Assert.Equal(Code, r["auth_code"]);
             }
         }
 
